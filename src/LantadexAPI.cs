@@ -767,6 +767,10 @@ namespace JalneTia
                                 int.TryParse(val.ToString(), out ival);
                                 val = ival;
                             }
+                            else if (lpi[pivs[indexset]].PropertyType == typeof(LantadexReferenceField))
+                            {
+                                val = new LantadexReferenceField() { Name = valname, Value = val.ToString() };
+                            }
 
                             try
                             {
@@ -1610,6 +1614,10 @@ namespace JalneTia
                                 }
                                 else { cellVal = null; }
                             }
+                            else if (lpic[pivs[indexset]].PropertyType == typeof(LantadexReferenceField))
+                            {
+                                cellVal = new LantadexReferenceField() { Name = valname, Value = cellVal.ToString() };
+                            }
 
                             try
                             {
@@ -2433,7 +2441,7 @@ namespace JalneTia
                             // DATA payloads are Base64 JSON. Content keeps the decoded text, and
                             // ContentObjects holds the parsed list or an empty list when the text
                             // is not a JSON array.
-                            if (result.StartsWith("DATA:")) //Functions that Return Data
+                            else if (result.StartsWith("DATA:")) //Functions that Return Data
                             {
                                 rs.ResultType = LantadexFunctionResultType.Data;
                                 rs.Content = result.Split("DATA:")[1].FromBase64StringToString();
@@ -2559,7 +2567,7 @@ namespace JalneTia
                                 rs.Content = result.Split("BROWSE:")[1];
                             }
 
-                            if(result.StartsWith("DATA:")) //Functions that Return Data
+                            else if(result.StartsWith("DATA:")) //Functions that Return Data
                             {
                                 rs.ResultType = LantadexFunctionResultType.Data;
                                 rs.Content = result.Split("DATA:")[1].FromBase64StringToString();
