@@ -34,9 +34,9 @@ namespace JalneTia.Tests
             _Server = aServer;
         }
 
-        private LantadexAction Action(LantadexActionType aActionType)
+        private LantadexAction Action(string aObjectName, LantadexActionType aActionType)
         {
-            return _Server.Api().GetActions("Sales", "Orders").First(t => t.ActionType == aActionType);
+            return _Server.Api().GetActions("Sales", aObjectName).First(t => t.ActionType == aActionType);
         }
 
         [Fact]
@@ -115,7 +115,7 @@ namespace JalneTia.Tests
         {
             List<LantadexAction> rs = _Server.Api().GetActions("Sales", "Orders");
 
-            Assert.Equal(new[] { LantadexActionType.Child, LantadexActionType.CustomButton }, rs.Select(t => t.ActionType));
+            Assert.Equal(new[] { LantadexActionType.Child, LantadexActionType.CustomButton, LantadexActionType.CustomButton }, rs.Select(t => t.ActionType));
             Assert.Equal("Clients", rs[0].ForeignTable);
             Assert.Equal(new[] { "Id" }, rs[0].ForeignColumns);
             Assert.Equal(new[] { "Client" }, rs[0].LocalColumns);
@@ -127,14 +127,17 @@ namespace JalneTia.Tests
         [Fact]
         public void ChildDataGivesTheRelatedRows()
         {
-            LantadexAction child = Action(LantadexActionType.Child);
+            LantadexAction child = Action("Orders", LantadexActionType.Child);
             DataRow row = _Server.Api().GetData("Sales", "Orders", "Id=2").Rows[0];
             Order order = _Server.Api().GetData<Order>("Sales", "Orders", "Id=1").Single();
+            Client client = _Server.Api().GetData<Client>("Sales", "Clients", "Id=1").Single();
 
             Assert.Equal("Globex", _Server.Api().GetChildData("Sales", child, row).Rows[0]["Name"]);
             Assert.Equal("Acme", _Server.Api().GetChildData<Client>("Sales", child, order).Single().Name);
-            dynamic client = _Server.Api().GetChildDataAsObjects("Sales", child, order).Single();
-            Assert.Equal("Lyon", client.City);
+            // A client's orders, as objects of the Orders definition with its reference
+            List<dynamic> orders = _Server.Api().GetChildDataAsObjects("Sales", Action("Clients", LantadexActionType.Child), client);
+            Assert.Equal(new[] { 1, 3 }, orders.Select(t => (int)t.Id));
+            Assert.Equal("1", orders[1].Client.Value);
         }
 
         [Fact]
@@ -142,11 +145,11 @@ namespace JalneTia.Tests
         {
             DataRow row = _Server.Api().GetData("Sales", "Orders", "Id=2").Rows[0];
 
-            Exception rs = Assert.Throws<Exception>(() => _Server.Api().GetChildData("Sales", Action(LantadexActionType.CustomButton), row));
+            Exception rs = Assert.Throws<Exception>(() => _Server.Api().GetChildData("Sales", Action("Orders", LantadexActionType.CustomButton), row));
             Assert.Equal("Action should be Child", rs.Message);
 
             row["Client"] = "9";
-            rs = Assert.Throws<Exception>(() => _Server.Api().GetChildData("Sales", Action(LantadexActionType.Child), row));
+            rs = Assert.Throws<Exception>(() => _Server.Api().GetChildData("Sales", Action("Orders", LantadexActionType.Child), row));
             Assert.Equal("No data", rs.Message);
         }
     }
