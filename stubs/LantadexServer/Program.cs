@@ -82,9 +82,9 @@ namespace LantadexServer
                     JObject user = _Data["Users"].Children<JObject>().FirstOrDefault(t => (string)t["User"] == aContext.Request.Headers["user"].ToString() && (string)t["Pass"] == aContext.Request.Headers["pass"].ToString());
                     if (route == "GetUserInfo")
                     {
-                        JObject info = user == null ? null : (JObject)user.DeepClone();
-                        info?.Remove("Pass");
-                        body = JsonConvert.SerializeObject(info == null ? new JArray() : new JArray(info));
+                        JArray info = user == null ? new JArray() : new JArray(user.DeepClone());
+                        (info.FirstOrDefault() as JObject)?.Remove("Pass");
+                        body = JsonConvert.SerializeObject(info);
                     }
                     else if (user == null)
                     {
@@ -119,13 +119,9 @@ namespace LantadexServer
                     JObject rs = new JObject();
                     foreach (JObject item in Project(aArgs[0])["Objects"])
                     {
-                        if (aRoute == "ListObjects")
+                        if (aRoute == "ListObjects" || (string)item["Type"] == "Dashboard")
                         {
-                            rs[(string)item["Name"]] = item["Type"] + "|" + item["Category"] + "|" + item["Image"];
-                        }
-                        else if ((string)item["Type"] == "Dashboard")
-                        {
-                            rs[(string)item["Name"]] = item["Type"] + "|" + item["Category"] + "|" + item["Image"] + "|" + item["ChartType"];
+                            rs[(string)item["Name"]] = item["Type"] + "|" + item["Category"] + "|" + item["Image"] + (aRoute == "ListDashboards" ? "|" + item["ChartType"] : "");
                         }
                     }
                     return new JArray(rs);

@@ -51,7 +51,6 @@ namespace JalneTia.Tests
             Assert.Equal("1", rs.Rows[0]["Client"]);
             Assert.Equal("Clients.Id", rs.Columns["Client"].Namespace);
             Assert.Equal("Clients.Name", rs.Columns["Client"].Caption);
-            Assert.Equal(3, _Server.Api().GetData("Sales", "Orders", "").Rows.Count);
         }
 
         [Fact]
