@@ -271,11 +271,8 @@ namespace LantadexServer
             }
             if (aSample.StartsWith("REF:"))
             {
-                return aText.StartsWith("REF:") ? aText : aSample + ":" + aText;
-            }
-            if (aSample.StartsWith("DT:") || aSample.StartsWith("BLOB:"))
-            {
-                return aText.StartsWith(aSample) ? aText : aSample + " " + aText;
+                // The client sends a reference's value alone; "DT: " and "BLOB: " come marked
+                return aSample + ":" + aText;
             }
             if (aSample == "0" && long.TryParse(aText, NumberStyles.Integer, CultureInfo.InvariantCulture, out number))
             {
