@@ -84,12 +84,12 @@ namespace JalneTia
                 // convert the base64 string into a byte array
                 byte[] imageBytes = Convert.FromBase64String(base64String);
 
-                // create a memory stream over the byte array
-                using (MemoryStream ms = new MemoryStream(imageBytes))
-                {
-                    // create a bitmap image from the memory stream
-                    mg = new Bitmap(ms);
-                }
+                // create a memory stream over the byte array; GDI+ reads from it for as long as
+                // the bitmap lives, so it is left open
+                MemoryStream ms = new MemoryStream(imageBytes);
+
+                // create a bitmap image from the memory stream
+                mg = new Bitmap(ms);
             }
             catch (Exception ex) 
             { 
@@ -467,10 +467,10 @@ namespace JalneTia
                                 {
                                     JToken item = jObjRow.ElementAt(i);
 
-                                    // A JSON null comes back as a null object and is left out of
-                                    // vals. The row then has fewer values than columns, and later
-                                    // values move left.
-                                    val = item.First != null ? item.First.Value<object>() : "";
+                                    // A JSON null comes back as a null object. It still goes into
+                                    // vals, where Rows.Add stores it as DBNull, so later values
+                                    // keep their columns.
+                                    val = item.First != null ? item.First.ToObject<object>() : "";
                                     if (val != null)
                                     {
                                         sval = val.ToString();
@@ -481,8 +481,8 @@ namespace JalneTia
                                         // Prefix rules for typed cells: "BLOB: <base64>" becomes
                                         // byte[], "DT: <date text>" becomes DateTime, and
                                         // "REF:Table:Id:Display:<value>" keeps only the last part.
-                                        // The literal strings True and False turn the column into
-                                        // bool.
+                                        // The literal strings True and False in row 0 turn the
+                                        // column into bool.
                                         if (sval.StartsWith("BLOB:"))
                                         {
                                             // Split on the whole marker; "BLOB: QUJD" gives parts
@@ -491,11 +491,11 @@ namespace JalneTia
                                             val = sval.Split("BLOB:")[1].Trim();                                            
                                             val = val.ToString().FromBase64ToBytes();
                                             // A DataColumn's type can only change while the table
-                                            // holds no rows. This works on row 0 because the row
-                                            // is added only after all its cells are read. From
-                                            // then on the column is no longer string, so the test
-                                            // stops later rows from retrying the change.
-                                            if (rs.Columns[i].DataType == typeof(string)) rs.Columns[i].DataType = typeof(byte[]);
+                                            // holds no rows, so only row 0 sets it; the row is
+                                            // added only after all its cells are read. A column
+                                            // that row 0 left as text keeps the cell's text.
+                                            if (rs.Columns[i].DataType == typeof(string) && rs.Rows.Count == 0) rs.Columns[i].DataType = typeof(byte[]);
+                                            if (rs.Columns[i].DataType == typeof(string)) val = sval;
                                         }
                                         #endregion
 
@@ -508,7 +508,8 @@ namespace JalneTia
                                             // is stored.
                                             DateTime.TryParse(sval.Split("DT:")[1].Trim(), out dt);
                                             val = dt;                                                                                        
-                                            if (rs.Columns[i].DataType == typeof(string)) rs.Columns[i].DataType = typeof(DateTime);
+                                            if (rs.Columns[i].DataType == typeof(string) && rs.Rows.Count == 0) rs.Columns[i].DataType = typeof(DateTime);
+                                            if (rs.Columns[i].DataType == typeof(string)) val = sval;
                                         }
                                         #endregion
 
@@ -532,16 +533,16 @@ namespace JalneTia
                                         #endregion
 
                                         #region Auto cast to Boolean
-                                        else if ((sval == "True" || sval == "False") && rs.Columns[i].DataType == typeof(string))
+                                        else if ((sval == "True" || sval == "False") && rs.Columns[i].DataType == typeof(string) && rs.Rows.Count == 0)
                                         {
                                             rs.Columns[i].DataType = typeof(bool);
                                         }
                                         #endregion
 
                                         #endregion
-
-                                        vals.Add(val);
                                     }
+
+                                    vals.Add(val);
                                 }
 
                                 //Add new Row
@@ -844,7 +845,7 @@ namespace JalneTia
                                 {
                                     JToken item = jObjRow.ElementAt(i);
 
-                                    val = item.First != null ? item.First.Value<object>() : "";
+                                    val = item.First != null ? item.First.ToObject<object>() : "";
                                     if (val != null)
                                     {
                                         sval = val.ToString();
@@ -856,7 +857,8 @@ namespace JalneTia
                                         {
                                             val = sval.Split("BLOB:")[1].Trim();
                                             val = val.ToString().FromBase64ToBytes();
-                                            if (rs.Columns[i].DataType == typeof(string)) rs.Columns[i].DataType = typeof(byte[]);
+                                            if (rs.Columns[i].DataType == typeof(string) && rs.Rows.Count == 0) rs.Columns[i].DataType = typeof(byte[]);
+                                            if (rs.Columns[i].DataType == typeof(string)) val = sval;
                                         }
                                         #endregion
 
@@ -866,7 +868,8 @@ namespace JalneTia
                                             DateTime dt;
                                             DateTime.TryParse(sval.Split("DT:")[1].Trim(), out dt);
                                             val = dt;
-                                            if (rs.Columns[i].DataType == typeof(string)) rs.Columns[i].DataType = typeof(DateTime);
+                                            if (rs.Columns[i].DataType == typeof(string) && rs.Rows.Count == 0) rs.Columns[i].DataType = typeof(DateTime);
+                                            if (rs.Columns[i].DataType == typeof(string)) val = sval;
                                         }
                                         #endregion
 
@@ -884,16 +887,16 @@ namespace JalneTia
                                         #endregion
 
                                         #region Auto cast to Boolean
-                                        else if ((sval == "True" || sval == "False") && rs.Columns[i].DataType == typeof(string))
+                                        else if ((sval == "True" || sval == "False") && rs.Columns[i].DataType == typeof(string) && rs.Rows.Count == 0)
                                         {
                                             rs.Columns[i].DataType = typeof(bool);
                                         }
                                         #endregion
 
                                         #endregion
-
-                                        vals.Add(val);
                                     }
+
+                                    vals.Add(val);
                                 }
 
                                 //Add new Row
@@ -952,9 +955,8 @@ namespace JalneTia
                                     JToken item = jObjIt.ElementAt(i);
 
                                     LantadexParam dp = new LantadexParam();
-                                    // Only the "[0]." form is stripped here, so names needing
-                                    // quoting keep their "[0]['...']" wrapper.
-                                    dp.Name = item.Path.Replace("[0].", "");
+                                    // The property's own name, whichever element holds it.
+                                    dp.Name = ((JProperty)item).Name;
                                     dp.Values = new Dictionary<string, string>();
 
                                     val = item.First != null ? item.First.Value<string>() : "";
@@ -1031,7 +1033,7 @@ namespace JalneTia
                                 {
                                     JToken item = jObjIt.ElementAt(i);
 
-                                    string valItem = item.Path.Replace("[0].", "");
+                                    string valItem = ((JProperty)item).Name;
                                     rs.Add(valItem);
                                 }
                             }
@@ -1269,7 +1271,7 @@ namespace JalneTia
                                 {
                                     JToken item = jObjRow.ElementAt(i);
 
-                                    val = item.First != null ? item.First.Value<object>() : "";
+                                    val = item.First != null ? item.First.ToObject<object>() : "";
                                     if (val != null)
                                     {
                                         sval = val.ToString();
@@ -1281,7 +1283,8 @@ namespace JalneTia
                                         {
                                             val = sval.Split("BLOB:")[1].Trim();
                                             val = val.ToString().FromBase64ToBytes();
-                                            if (rs.Columns[i].DataType == typeof(string)) rs.Columns[i].DataType = typeof(byte[]);
+                                            if (rs.Columns[i].DataType == typeof(string) && rs.Rows.Count == 0) rs.Columns[i].DataType = typeof(byte[]);
+                                            if (rs.Columns[i].DataType == typeof(string)) val = sval;
                                         }
                                         #endregion
 
@@ -1291,7 +1294,8 @@ namespace JalneTia
                                             DateTime dt;
                                             DateTime.TryParse(sval.Split("DT:")[1].Trim(), out dt);
                                             val = dt;
-                                            if (rs.Columns[i].DataType == typeof(string)) rs.Columns[i].DataType = typeof(DateTime);
+                                            if (rs.Columns[i].DataType == typeof(string) && rs.Rows.Count == 0) rs.Columns[i].DataType = typeof(DateTime);
+                                            if (rs.Columns[i].DataType == typeof(string)) val = sval;
                                         }
                                         #endregion
 
@@ -1309,16 +1313,16 @@ namespace JalneTia
                                         #endregion
 
                                         #region Auto cast to Boolean
-                                        else if ((sval == "True" || sval == "False") && rs.Columns[i].DataType == typeof(string))
+                                        else if ((sval == "True" || sval == "False") && rs.Columns[i].DataType == typeof(string) && rs.Rows.Count == 0)
                                         {
                                             rs.Columns[i].DataType = typeof(bool);
                                         }
                                         #endregion
 
                                         #endregion
-
-                                        vals.Add(val);
                                     }
+
+                                    vals.Add(val);
                                 }
 
                                 //Add new Row
@@ -1338,9 +1342,9 @@ namespace JalneTia
         }
 
         /// <summary>
-        /// Builds the filter from properties of aCurrentObject whose names appear in LocalColumns.
-        /// The loop stops at the first local column found on the object, so at most one pair is
-        /// sent. If none match, or the value is null, the filter segment is empty.
+        /// Builds the filter from properties of aCurrentObject whose names appear in LocalColumns,
+        /// one pair for each such property whose value is not null. If none match, the filter
+        /// segment is empty.
         /// </summary>
         public List<TObject> GetChildData<TObject>(string aProjectName, LantadexAction aActionParam, object aCurrentObject)
         {
@@ -1373,10 +1377,6 @@ namespace JalneTia
                             aparams += aActionParam.ForeignColumns[i] + "=" + val;
                             if (i < aActionParam.LocalColumns.Count - 1) aparams += ",";
                         }
-                        
-                        // Leaves the loop after the first matched column even when its value was
-                        // null.
-                        break;
                     }
                 }                                
             }            
@@ -1515,8 +1515,6 @@ namespace JalneTia
                             aparams += aActionParam.ForeignColumns[i] + "=" + val;
                             if (i < aActionParam.LocalColumns.Count - 1) aparams += ",";
                         }
-
-                        break;
                     }
                 }
             }
@@ -1706,8 +1704,8 @@ namespace JalneTia
 
         /// <summary>
         /// Checks permissions with an extra GetUserInfo request before the report request. The
-        /// stored key and the prompt go raw into URL segments, so a prompt containing '/' or '?'
-        /// changes the route. The first array entry holds the Base64 file.
+        /// stored key goes raw into a URL segment, and the prompt escaped, so that '/' or '?' in it
+        /// stay in its segment. The first array entry holds the Base64 file.
         /// </summary>
         public MemoryStream GetAiReport(string aProjectName, string aPrompt)
         {
@@ -1727,7 +1725,7 @@ namespace JalneTia
                 Authenticate(client);
 
                 // Call the api
-                string url = _BaseURL + "/GetAiReport/" + aProjectName + "/" + _OpenAiKey + "/" + "1" + "/" + aPrompt + "/" + "/";
+                string url = _BaseURL + "/GetAiReport/" + aProjectName + "/" + _OpenAiKey + "/" + "1" + "/" + Uri.EscapeDataString(aPrompt) + "/" + "/";
                 var response = client.GetAsync(url);
                 using (Stream stream = response.Result.Content.ReadAsStream())
                 {
@@ -1777,7 +1775,7 @@ namespace JalneTia
                 Authenticate(client);
 
                 // Call the api
-                string url = _BaseURL + "/GetAiReportAsHtml/" + aProjectName + "/" + _OpenAiKey + "/" + aPrompt + "/" + "/";
+                string url = _BaseURL + "/GetAiReportAsHtml/" + aProjectName + "/" + _OpenAiKey + "/" + Uri.EscapeDataString(aPrompt) + "/" + "/";
                 var response = client.GetAsync(url);
                 using (Stream stream = response.Result.Content.ReadAsStream())
                 {
@@ -1827,7 +1825,7 @@ namespace JalneTia
                 Authenticate(client);
 
                 // Call the api
-                string url = _BaseURL + "/GetAiReportAsXls/" + aProjectName + "/" + _OpenAiKey + "/" + aPrompt + "/" + "/";
+                string url = _BaseURL + "/GetAiReportAsXls/" + aProjectName + "/" + _OpenAiKey + "/" + Uri.EscapeDataString(aPrompt) + "/" + "/";
                 var response = client.GetAsync(url);
                 using (Stream stream = response.Result.Content.ReadAsStream())
                 {
@@ -1861,8 +1859,8 @@ namespace JalneTia
         /// Builds a runtime type whose public properties mirror the sample values of the object
         /// definition: "true"/"false" give bool, "0" gives int, "0.00" gives decimal, "DT:..."
         /// gives DateTime, "BLOB:..." gives byte[], "REF:..." gives LantadexReferenceField, and
-        /// anything else gives string. Each call defines a new assembly, so types from two calls
-        /// are never equal even for the same object.
+        /// anything else gives string. Each call defines a new collectible assembly, freed once
+        /// nothing uses its type, so types from two calls are never equal even for the same object.
         /// </summary>
         public object GetObjectDef(string aProjectName, string aObjectName)
         {
@@ -1890,7 +1888,7 @@ namespace JalneTia
                             AppDomain myDomain = AppDomain.CurrentDomain;
                             AssemblyName myAsmName = new AssemblyName();
                             myAsmName.Name = "DynAssembly";
-                            AssemblyBuilder myAsmBuilder = AssemblyBuilder.DefineDynamicAssembly(myAsmName, AssemblyBuilderAccess.Run);
+                            AssemblyBuilder myAsmBuilder = AssemblyBuilder.DefineDynamicAssembly(myAsmName, AssemblyBuilderAccess.RunAndCollect);
                             ModuleBuilder mymodule = myAsmBuilder.DefineDynamicModule("DynamicModule");
                             // aObjectName becomes the type name, and each property name becomes a
                             // member name, so they must be valid metadata names within this
@@ -2121,7 +2119,7 @@ namespace JalneTia
         /// <summary>
         /// Sends every public property as a string map: byte[] as "BLOB: &lt;base64&gt;", DateTime
         /// as "DT: yyyy-MM-dd" (the time of day is dropped), bool as "true"/"false", and others via
-        /// ToString. A null non-bool value throws before any request. The map is wrapped in a
+        /// ToString, a null as "". A null byte[] throws before any request. The map is wrapped in a
         /// one-element JSON array, Base64-encoded and posted in the form field "prompt".
         /// </summary>
         public void UpdateObject(string aProjectName, string aObjectName, object aObject)
@@ -2155,7 +2153,7 @@ namespace JalneTia
                         // "True".
                         val = ((bool)propVal).ToString().ToLower();
                     }
-                    else { val = propVal.ToString(); }
+                    else { val = Convert.ToString(propVal); }
 
                     pvs.Add(lpi[i].Name, val);
                 }
@@ -2230,7 +2228,7 @@ namespace JalneTia
                     {
                         val = ((bool)propVal).ToString().ToLower();
                     }
-                    else { val = propVal.ToString(); }
+                    else { val = Convert.ToString(propVal); }
 
                     pvs.Add(lpi[i].Name, val);
                 }
@@ -2797,7 +2795,7 @@ namespace JalneTia
         }
 
         /// <summary>
-        /// Needs AiAssistant, and DALLE also needs AiImages. The prompt travels raw in the URL
+        /// Needs AiAssistant, and DALLE also needs AiImages. The prompt travels escaped in the URL
         /// path. An enum value not listed sends an empty engine segment.
         /// </summary>
         public string CallOpenAi(string aPrompt, LantadexOpenAiEngine aiEngine, string aOpenAiKey = "")
@@ -2830,7 +2828,7 @@ namespace JalneTia
                 }
 
                 // Call the api
-                string url = _BaseURL + "/CallOpenAi/" + aPrompt + "/" + aOpenAiKey + "/" + aiSource + "/" + "/";
+                string url = _BaseURL + "/CallOpenAi/" + Uri.EscapeDataString(aPrompt) + "/" + aOpenAiKey + "/" + aiSource + "/" + "/";
                 var response = client.GetAsync(url);
                 using (Stream stream = response.Result.Content.ReadAsStream())
                 {

@@ -3,6 +3,7 @@
 // changes in memory. The AI routes are plain stand-ins: they never call OpenAI.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -68,7 +69,9 @@ namespace LantadexServer
         /// </summary>
         public async Task Handle(HttpContext aContext)
         {
-            string[] parts = aContext.Request.Path.Value.Split('/');
+            // The raw path, so that an escaped '/' (%2F) stays within its segment
+            string path = aContext.Features.Get<IHttpRequestFeature>().RawTarget.Split('?')[0];
+            string[] parts = path.Split('/').Select(Uri.UnescapeDataString).ToArray();
             string route = parts[1];
             string[] args = parts.Length > 3 ? parts[2..^2] : new string[0];
             IFormCollection form = aContext.Request.HasFormContentType ? await aContext.Request.ReadFormAsync() : null;

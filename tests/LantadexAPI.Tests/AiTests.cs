@@ -30,6 +30,9 @@ namespace JalneTia.Tests
             MemoryStream pdf = _Server.Api().GetAiReport("Sales", "Clients by city");
             Assert.StartsWith("%PDF", Encoding.Latin1.GetString(pdf.ToArray()));
             Assert.Contains("(1  Acme  Lyon)", Encoding.Latin1.GetString(pdf.ToArray()));
+            // '/' and '?' stay within the prompt
+            pdf = _Server.Api().GetAiReport("Sales", "Clients by city/region?");
+            Assert.Contains("(Clients by city/region?)", Encoding.Latin1.GetString(pdf.ToArray()));
             Assert.Contains("<td>Globex</td><td>Nantes</td>", _Server.Api().GetAiReportAsHtml("Sales", "Clients by city"));
             MemoryStream xls = _Server.Api().GetAiReportAsXls("Sales", "Clients by city");
             Assert.Equal("Id\tName\tCity\n1\tAcme\tLyon\n2\tGlobex\tNantes\n", Encoding.UTF8.GetString(xls.ToArray()));
@@ -46,6 +49,7 @@ namespace JalneTia.Tests
             Assert.Equal("gpt answer to: hello", _Server.Api().CallOpenAi("hello", LantadexOpenAiEngine.GPT, "key"));
             Assert.Equal("davinci answer to: hello", _Server.Api().CallOpenAi("hello", LantadexOpenAiEngine.Davinci, "key"));
             Assert.Equal("dalle answer to: a cat", _Server.Api().CallOpenAi("a cat", LantadexOpenAiEngine.DALLE, "key"));
+            Assert.Equal("gpt answer to: 1/2 or 50%?", _Server.Api().CallOpenAi("1/2 or 50%?", LantadexOpenAiEngine.GPT, "key"));
 
             Exception rs = Assert.Throws<Exception>(() => Viewer().CallOpenAi("hello", LantadexOpenAiEngine.GPT, "key"));
             Assert.Equal("No permission to use AiAssistant services", rs.Message);

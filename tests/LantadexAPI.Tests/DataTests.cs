@@ -51,6 +51,9 @@ namespace JalneTia.Tests
             Assert.Equal("1", rs.Rows[0]["Client"]);
             Assert.Equal("Clients.Id", rs.Columns["Client"].Namespace);
             Assert.Equal("Clients.Name", rs.Columns["Client"].Caption);
+            // Order 3 has no title: its cell is DBNull and the later cells keep their columns
+            Assert.Equal(DBNull.Value, rs.Rows[1]["Title"]);
+            Assert.Equal("19.99", rs.Rows[1]["Amount"]);
         }
 
         [Fact]
@@ -96,6 +99,8 @@ namespace JalneTia.Tests
 
             Assert.Equal(new[] { "Q1", "Q2" }, rs.Rows.Cast<DataRow>().Select(t => t["Label"]));
             Assert.Equal("240", rs.Rows[1]["Value"]);
+            Assert.Equal(DBNull.Value, rs.Rows[0]["Target"]);
+            Assert.Equal("185", rs.Rows[0]["Value"]);
         }
 
         [Fact]
@@ -137,6 +142,12 @@ namespace JalneTia.Tests
             List<dynamic> orders = _Server.Api().GetChildDataAsObjects("Sales", Action("Clients", LantadexActionType.Child), client);
             Assert.Equal(new[] { 1, 3 }, orders.Select(t => (int)t.Id));
             Assert.Equal("1", orders[1].Client.Value);
+
+            // A relation on two columns filters on both
+            LantadexAction pair = new LantadexAction { ActionType = LantadexActionType.Child, ForeignTable = "Orders", LocalColumns = new List<string> { "Client", "Id" }, ForeignColumns = new List<string> { "Client", "Id" } };
+            Order lamp = _Server.Api().GetData<Order>("Sales", "Orders", "Id=3").Single();
+            Assert.Equal(new[] { 3 }, _Server.Api().GetChildData<Order>("Sales", pair, lamp).Select(t => t.Id));
+            Assert.Equal(new[] { 3 }, _Server.Api().GetChildDataAsObjects("Sales", pair, lamp).Select(t => (int)((dynamic)t).Id));
         }
 
         [Fact]

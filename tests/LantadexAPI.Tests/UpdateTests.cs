@@ -43,6 +43,14 @@ namespace JalneTia.Tests
             Assert.Equal("scan-7", Encoding.UTF8.GetString((byte[])rs.Rows[3]["Scan"]));
             Assert.Equal("80.5", rs.Rows[3]["Amount"]);
             Assert.Equal("Clients.Id", rs.Columns["Client"].Namespace);
+
+            // A title saved empty, then one that reads as a bool, stay text
+            order.Title = null;
+            _Server.Api().UpdateObject("Sales", "Orders", order);
+            Assert.Equal("", Row(2)["Title"]);
+            order.Title = "True";
+            _Server.Api().UpdateObject("Sales", "Orders", order);
+            Assert.Equal("True", _Server.Api().GetData("Sales", "Orders", "").Rows[1]["Title"]);
         }
 
         [Fact]
