@@ -145,9 +145,9 @@ namespace JalneTia.Tests
 
             // A relation on two columns filters on both
             LantadexAction pair = new LantadexAction { ActionType = LantadexActionType.Child, ForeignTable = "Orders", LocalColumns = new List<string> { "Client", "Id" }, ForeignColumns = new List<string> { "Client", "Id" } };
-            Order lamp = _Server.Api().GetData<Order>("Sales", "Orders", "Id=3").Single();
-            Assert.Equal(new[] { 3 }, _Server.Api().GetChildData<Order>("Sales", pair, lamp).Select(t => t.Id));
-            Assert.Equal(new[] { 3 }, _Server.Api().GetChildDataAsObjects("Sales", pair, lamp).Select(t => (int)((dynamic)t).Id));
+            Order thirdOrder = _Server.Api().GetData<Order>("Sales", "Orders", "Id=3").Single();
+            Assert.Equal(new[] { 3 }, _Server.Api().GetChildData<Order>("Sales", pair, thirdOrder).Select(t => t.Id));
+            Assert.Equal(new[] { 3 }, _Server.Api().GetChildDataAsObjects("Sales", pair, thirdOrder).Select(t => (int)((dynamic)t).Id));
         }
 
         [Fact]
