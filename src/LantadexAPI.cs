@@ -1885,7 +1885,6 @@ namespace JalneTia
                             JObject kresults = JsonConvert.DeserializeObject<JObject>(output);
 
                             // Create a dynamic type using Reflection.Emit
-                            AppDomain myDomain = AppDomain.CurrentDomain;
                             AssemblyName myAsmName = new AssemblyName();
                             myAsmName.Name = "DynAssembly";
                             AssemblyBuilder myAsmBuilder = AssemblyBuilder.DefineDynamicAssembly(myAsmName, AssemblyBuilderAccess.RunAndCollect);
@@ -1967,12 +1966,12 @@ namespace JalneTia
                                     #region Set Field
                                     //Build Field
                                     //PropName = Prop Name
-                                    FieldBuilder customerNameBldr = myTypeBuilder.DefineField("_" + propName, ptype, FieldAttributes.Private);                                    
+                                    FieldBuilder fieldBldr = myTypeBuilder.DefineField("_" + propName, ptype, FieldAttributes.Private);                                    
                                     #endregion
 
                                     #region Set Property
                                     //Build Property
-                                    PropertyBuilder custNamePropBldr = myTypeBuilder.DefineProperty(propName,
+                                    PropertyBuilder propBldr = myTypeBuilder.DefineProperty(propName,
                                                                      PropertyAttributes.None,
                                                                      ptype,
                                                                      null);
@@ -1981,33 +1980,33 @@ namespace JalneTia
                                     #region Set Methods                                    
 
                                     // First, we'll define the behavior for the "get" property
-                                    MethodBuilder CustNameGetPropMthdBldr =
+                                    MethodBuilder getPropMthdBldr =
                                         myTypeBuilder.DefineMethod("get_" + propName,
-                                                                   MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.HideBySig | MethodAttributes.SpecialName,
+                                                                   MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName,
                                                                    ptype,
                                                                    Type.EmptyTypes);
 
                                     // Getter IL: load this, load the backing field, return it.
-                                    ILGenerator custNameGetIL = CustNameGetPropMthdBldr.GetILGenerator();
-                                    custNameGetIL.Emit(OpCodes.Ldarg_0);
-                                    custNameGetIL.Emit(OpCodes.Ldfld, customerNameBldr);
-                                    custNameGetIL.Emit(OpCodes.Ret);
+                                    ILGenerator getIL = getPropMthdBldr.GetILGenerator();
+                                    getIL.Emit(OpCodes.Ldarg_0);
+                                    getIL.Emit(OpCodes.Ldfld, fieldBldr);
+                                    getIL.Emit(OpCodes.Ret);
 
 
                                     // Now we'll define the "set" property
-                                    MethodBuilder CustNameSetPropMthdBldr =
+                                    MethodBuilder setPropMthdBldr =
                                         myTypeBuilder.DefineMethod("set_" + propName,
-                                                                   MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.HideBySig | MethodAttributes.SpecialName,
+                                                                   MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName,
                                                                    null,
                                                                    new Type[] { ptype });
 
                                     // Setter IL: load this, load the argument, store it in the
                                     // backing field, return.
-                                    ILGenerator custNameSetIL = CustNameSetPropMthdBldr.GetILGenerator();
-                                    custNameSetIL.Emit(OpCodes.Ldarg_0);
-                                    custNameSetIL.Emit(OpCodes.Ldarg_1);
-                                    custNameSetIL.Emit(OpCodes.Stfld, customerNameBldr);
-                                    custNameSetIL.Emit(OpCodes.Ret);
+                                    ILGenerator setIL = setPropMthdBldr.GetILGenerator();
+                                    setIL.Emit(OpCodes.Ldarg_0);
+                                    setIL.Emit(OpCodes.Ldarg_1);
+                                    setIL.Emit(OpCodes.Stfld, fieldBldr);
+                                    setIL.Emit(OpCodes.Ret);
                                     
                                     #endregion
 
@@ -2015,20 +2014,20 @@ namespace JalneTia
 
                                     // Last, we must map the two methods created above to our PropertyBuilder to 
                                     // their corresponding behaviors, "get" and "set" respectively. 
-                                    custNamePropBldr.SetGetMethod(CustNameGetPropMthdBldr);
-                                    custNamePropBldr.SetSetMethod(CustNameSetPropMthdBldr);
+                                    propBldr.SetGetMethod(getPropMthdBldr);
+                                    propBldr.SetSetMethod(setPropMthdBldr);
                                     
                                     #endregion
                                 }
                             }
                             // Finish the type.
-                            Type CustomerType = myTypeBuilder.CreateType();
+                            Type dynamicType = myTypeBuilder.CreateType();
 
                             // Create an instance of the type
-                            rs = Activator.CreateInstance(CustomerType);
+                            rs = Activator.CreateInstance(dynamicType);
 
                             //We have a list of ref type columns. If there is same property, we have to do something with it                            
-                            PropertyInfo[] tiProp = CustomerType.GetProperties();
+                            PropertyInfo[] tiProp = dynamicType.GetProperties();
                             LantadexReferenceField columnrefValue;
 
                             foreach(PropertyInfo p in tiProp)
