@@ -42,20 +42,20 @@ namespace JalneTia
         /// </summary>
         private MemoryStream StreamFromBase64(string base64String)
         {
-            MemoryStream mg = null;
+            MemoryStream stream = null;
             try
             {
                 // convert the base64 string into a byte array
-                byte[] imageBytes = Convert.FromBase64String(base64String);
+                byte[] bytes = Convert.FromBase64String(base64String);
 
                 // create a memory stream over the byte array
-                mg = new MemoryStream(imageBytes);
+                stream = new MemoryStream(bytes);
             }
             catch (Exception ex)
             {
             }
             
-            return mg;
+            return stream;
         }        
     
         /// <summary>
@@ -78,7 +78,7 @@ namespace JalneTia
         private Bitmap BitmapFromBase64(string base64String)
         {
             //Convert Base64 to Bitmap
-            Bitmap mg = null;
+            Bitmap bitmap = null;
             try
             { 
                 // convert the base64 string into a byte array
@@ -89,18 +89,18 @@ namespace JalneTia
                 MemoryStream ms = new MemoryStream(imageBytes);
 
                 // create a bitmap image from the memory stream
-                mg = new Bitmap(ms);
+                bitmap = new Bitmap(ms);
             }
             catch (Exception ex) 
             { 
             }
 
-            return mg;
+            return bitmap;
         }
     
-        private Bitmap ResizeImage(Bitmap mg)
+        private Bitmap ResizeImage(Bitmap bitmap)
         {
-            return mg;
+            return bitmap;
         }
 
         /// <summary>
@@ -2617,11 +2617,11 @@ namespace JalneTia
 
                 var content = new MultipartFormDataContent();
 
-                using (var memStreamToSave = new FileStream("lantadex.mp4", FileMode.OpenOrCreate))
+                using (var fileToSave = new FileStream("lantadex.mp4", FileMode.OpenOrCreate))
                 {
-                    memStreamToSave.Write(aFile.ToArray());
-                    memStreamToSave.Flush();
-                    memStreamToSave.Close();
+                    fileToSave.Write(aFile.ToArray());
+                    fileToSave.Flush();
+                    fileToSave.Close();
                 }
                 
                 content.Add(new ByteArrayContent(aFile.ToArray()), "file", "lantadex.mp4");
@@ -2683,11 +2683,11 @@ namespace JalneTia
 
                 var content = new MultipartFormDataContent();
 
-                using (var memStreamToSave = new FileStream("lantadex.jpg", FileMode.OpenOrCreate))
+                using (var fileToSave = new FileStream("lantadex.jpg", FileMode.OpenOrCreate))
                 {
-                    memStreamToSave.Write(aFile.ToArray());
-                    memStreamToSave.Flush();
-                    memStreamToSave.Close();
+                    fileToSave.Write(aFile.ToArray());
+                    fileToSave.Flush();
+                    fileToSave.Close();
                 }
 
                 content.Add(new ByteArrayContent(aFile.ToArray()), "file", "lantadex.jpg");
@@ -2749,11 +2749,11 @@ namespace JalneTia
 
                 var content = new MultipartFormDataContent();
 
-                using (var memStreamToSave = new FileStream("lantadex.pdf", FileMode.OpenOrCreate))
+                using (var fileToSave = new FileStream("lantadex.pdf", FileMode.OpenOrCreate))
                 {
-                    memStreamToSave.Write(aFile.ToArray());
-                    memStreamToSave.Flush();
-                    memStreamToSave.Close();
+                    fileToSave.Write(aFile.ToArray());
+                    fileToSave.Flush();
+                    fileToSave.Close();
                 }
 
                 content.Add(new ByteArrayContent(aFile.ToArray()), "file", "lantadex.pdf");
