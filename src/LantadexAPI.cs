@@ -122,7 +122,6 @@ namespace JalneTia
                 string url = _BaseURL + "/GetUserInfo"; 
                 var response = client.GetAsync(url);
 
-                string msg = "";
                 using (Stream stream = response.Result.Content.ReadAsStream())
                 {
                     using (StreamReader reader = new StreamReader(stream))
@@ -1011,8 +1010,6 @@ namespace JalneTia
 
                 // Call the api                
                 string url = _BaseURL + "/GetParamWithData/" + aProjectName + "/" + aObjectName + "/" + "/";
-                string val = "";
-                string realval = "";
                 var response = client.GetAsync(url);
 
                 using (Stream stream = response.Result.Content.ReadAsStream())
@@ -1033,8 +1030,7 @@ namespace JalneTia
                                 {
                                     JToken item = jObjIt.ElementAt(i);
 
-                                    string valItem = ((JProperty)item).Name;
-                                    rs.Add(valItem);
+                                    rs.Add(((JProperty)item).Name);
                                 }
                             }
                         }
@@ -1067,7 +1063,6 @@ namespace JalneTia
                 string url = _BaseURL + "/GetActions/" + aProjectName + "/" + aObjectName + "/" + "/";
                 string val = "";
                 string propName = "";
-                string colVal = "";
                 var response = client.GetAsync(url);
                 
                 using (Stream stream = response.Result.Content.ReadAsStream())
@@ -1226,7 +1221,7 @@ namespace JalneTia
                 Authenticate(client);
 
                 // Call the api 
-                string url = _BaseURL + "/ExecuteAction/" + aProjectName + "/" + aActionParam.ForeignTable + "/" + aParams + "/" + "/"; ;
+                string url = _BaseURL + "/ExecuteAction/" + aProjectName + "/" + aActionParam.ForeignTable + "/" + aParams + "/" + "/";
                 object val = "";
                 string sval = "";
                 var response = client.GetAsync(url);
@@ -1742,8 +1737,7 @@ namespace JalneTia
                             // body.
                             if (kresults.First() != null)
                             {
-                                var vitem = kresults.First().FromBase64ToBytes();
-                                rs.Write(vitem);
+                                rs.Write(kresults.First().FromBase64ToBytes());
                             }
                         }
                         catch (Exception ex)
@@ -1790,8 +1784,7 @@ namespace JalneTia
 
                             if (kresults.First() != null)
                             {
-                                var vitem = kresults.First().FromBase64StringToString();
-                                rs = vitem;
+                                rs = kresults.First().FromBase64StringToString();
                             }
                         }
                         catch (Exception ex)
@@ -1840,8 +1833,7 @@ namespace JalneTia
 
                             if (kresults.First() != null)
                             {
-                                var vitem = kresults.First().FromBase64ToBytes();
-                                rs.Write(vitem);
+                                rs.Write(kresults.First().FromBase64ToBytes());
                             }
                         }
                         catch (Exception ex)
@@ -2139,8 +2131,7 @@ namespace JalneTia
                     propVal = lpi[i].GetValue(aObject);
                     if (lpi[i].PropertyType == typeof(byte[])) //Blob
                     {
-                        byte[] bvalb64 = (byte[])propVal;
-                        val = "BLOB: " + System.Convert.ToBase64String(bvalb64);
+                        val = "BLOB: " + System.Convert.ToBase64String((byte[])propVal);
                     }
                     else if (lpi[i].PropertyType == typeof(DateTime))
                     {
@@ -2216,8 +2207,7 @@ namespace JalneTia
                     propVal = lpi[i].GetValue(aObject);
                     if (lpi[i].PropertyType == typeof(byte[])) //Blob
                     {
-                        byte[] bvalb64 = (byte[])propVal;
-                        val = "BLOB: " + System.Convert.ToBase64String(bvalb64);
+                        val = "BLOB: " + System.Convert.ToBase64String((byte[])propVal);
                     }
                     else if (lpi[i].PropertyType == typeof(DateTime))
                     {
@@ -2285,8 +2275,7 @@ namespace JalneTia
                 {
                     if (aDataRow.Table.Columns[i].DataType == typeof(byte[])) //Blob
                     {
-                        byte[] bvalb64 = (byte[])aDataRow[i];
-                        val = "BLOB: " + System.Convert.ToBase64String(bvalb64);
+                        val = "BLOB: " + System.Convert.ToBase64String((byte[])aDataRow[i]);
                     }
                     else if (aDataRow.Table.Columns[i].DataType == typeof(DateTime))
                     {
@@ -2535,8 +2524,7 @@ namespace JalneTia
                 }
 
                 //Serialize current Row
-                string val = JsonConvert.SerializeObject(aCurrentObject);                
-                string val64 = val.ToBase64String();
+                string val64 = JsonConvert.SerializeObject(aCurrentObject).ToBase64String();
 
                 // Call the api
                 string url = _BaseURL + "/ExecuteCustomButton/" + aProjectName + "/" + aObjectName + "/" + val64 + "/" + aCustomButton + "/" + aparams + "/" + "/";
@@ -2570,7 +2558,7 @@ namespace JalneTia
                                 rs.Content = result.Split("DATA:")[1].FromBase64StringToString();
                                 // Parsing here only checks that the decoded content is JSON;
                                 // invalid JSON makes the call throw with the body.
-                                var kresults = JsonConvert.DeserializeObject<object>(rs.Content);
+                                JsonConvert.DeserializeObject<object>(rs.Content);
                             }                            
                             else //Message
                             {
